@@ -107,11 +107,10 @@ namespace norraNor
                 // Any earlier URL reservation is removed first, because netsh will not add a
                 // reservation that already exists.
                 RevokeEveryone(port, endPoint_afterPort_withSlash);
-                string certG = "https://certificates.example/download/cert.pfx";
                 // A GUID in the name gives each run its own file in the temp folder. The file is
                 // not deleted here.
                 string certificate_path = "ezeeintcert_temp_" + Guid.NewGuid().ToString() + ".pfx";
-                string URL = certG;
+                string URL = certificate_url;
 
                 // TLS 1.2 is added to the process-wide protocol set, which .NET Framework 4.5 does
                 // not turn on by default; other connections in the process are affected too.
@@ -122,8 +121,7 @@ namespace norraNor
                 certificate_path = Path.Combine(certificate_path_temp, certificate_path);
                 try
                 {
-                    // The certificate_url argument is ignored; the download always uses the fixed
-                    // address, and the fallback address is the same.
+                    // The download uses certificate_url; if it fails, the fixed address is tried.
                     client.DownloadFile(URL, certificate_path);
                 }
                 catch (Exception)
