@@ -63,9 +63,7 @@ namespace norraNor
                 string arguments = string.Format("http add sslcert ipport=0.0.0.0:{0} certhash={1} appid={{{2}}}",
                     port, certificate.Thumbprint, Guid.NewGuid());
                 Console.WriteLine("command :netsh " + arguments);
-                // Unlike Execute, this starts netsh without waiting, so the binding may not exist
-                // yet when the next step runs.
-                Process.Start("netsh", arguments);
+                Execute("netsh", arguments);
                 return true;
             }
             catch (Exception ex)
@@ -133,11 +131,12 @@ namespace norraNor
                     }
                     catch (Exception ex)
                     {
-                        // A failed download only shows a message and setup goes on, so the later
-                        // steps run against a missing file.
+                        // A failed download shows a message and stops the setup.
                         MessageBox.Show(ex.Message);
+                        throw;
                     }
                 }
+                client.Dispose();
                 try
                 {
                     // The order matters: the old port binding is removed, the certificate is
@@ -153,6 +152,7 @@ namespace norraNor
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
                 return true;
             }
@@ -173,7 +173,7 @@ namespace norraNor
                 BindCertificate(port, certificate_path, certificate_pass);
                 AllowEveryone(port, endPoint_afterPort_withSlash);
                 // CleanHostFile runs before the entry is added, so the domain ends up as the only
-                // active hosts entry.
+                // entry written by this class.
                 CleanHostFile();
                 AddEntryInHostFile("127.0.0.1", domain);
 
@@ -258,10 +258,11 @@ namespace norraNor
                 List<string> lines = new List<string>();
                 foreach (string line in hostFileContent)
                 {
-                    // Only lines starting with '#' are kept, so every active hosts entry is
-                    // removed, not just the one for this service. Any failure gives false instead
-                    // of throwing.
-                    if (line.StartsWith("#"))
+                    // Only entries in the "IP URL  Key" form that AddEntryInHostFile writes are
+                    // removed; comments and other entries are kept. Any failure gives false
+                    // instead of throwing.
+                    string[] parts = line.Split(' ');
+                    if (line.StartsWith("#") || parts.Length != 4 || parts[2] != "")
                         lines.Add(line);
                 }
                 File.WriteAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts"), lines.ToArray());
@@ -297,6 +298,7 @@ namespace norraNor
                 }
 
                 process.WaitForExit();
+                process.Dispose();
             }
             catch (Exception)
             {

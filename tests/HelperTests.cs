@@ -62,11 +62,8 @@ namespace norraNor.Tests
             File.WriteAllLines(hostsPath, new[] { "# hosts", "10.0.0.1 other.example" });
         }
 
-        private static string[] Commands(int count)
+        private static string[] Commands()
         {
-            // BindCertificate starts netsh without waiting, so its line may come late.
-            for (int i = 0; i < 100 && (!File.Exists("commands.log") || File.ReadAllLines("commands.log").Length < count); i++)
-                Thread.Sleep(100);
             return File.Exists("commands.log") ? File.ReadAllLines("commands.log") : new string[0];
         }
 
@@ -86,7 +83,7 @@ namespace norraNor.Tests
                 "netsh http add urlacl url=HTTPS://+:8443/service user=Everyone",
                 "netsh http add urlacl url=HTTP://+:8080/plain user=Everyone",
                 "netsh http delete urlacl url=HTTPS://+:8443/service"
-            }, Commands(3));
+            }, Commands());
         }
 
         [Fact]
@@ -101,7 +98,7 @@ namespace norraNor.Tests
         public void BindCertificateBindsTheThumbprintAndRefusesAWrongPassword()
         {
             Assert.True(helper.BindCertificate(8443, SitePfx, SitePassword));
-            string line = Assert.Single(Commands(1));
+            string line = Assert.Single(Commands());
             Assert.StartsWith(SslCert(8443, SitePfx, SitePassword), line);
             Assert.True(Guid.TryParse(line.Substring(line.IndexOf('{')), out _));
             Assert.ThrowsAny<CryptographicException>(() => helper.BindCertificate(8443, SitePfx, "wrong"));
@@ -111,14 +108,14 @@ namespace norraNor.Tests
         public void DeleteCertificateRemovesTheBinding()
         {
             Assert.True(helper.DeleteCertificate(8443));
-            Assert.Equal(new[] { "netsh http delete sslcert ipport=0.0.0.0:8443" }, Commands(1));
+            Assert.Equal(new[] { "netsh http delete sslcert ipport=0.0.0.0:8443" }, Commands());
         }
 
         [Fact]
-        public void InstallRunsEveryStepAndLeavesOnlyItsHostsEntry()
+        public void InstallRunsEveryStepAndKeepsOtherHostsEntries()
         {
             Assert.True(helper.Install(8443, SitePfx, SitePassword, "site.example", "/site"));
-            string[] commands = Commands(5);
+            string[] commands = Commands();
             Assert.Equal(new[]
             {
                 "netsh http delete urlacl url=HTTPS://+:8443/site",
@@ -127,35 +124,36 @@ namespace norraNor.Tests
             }, commands.Take(3));
             Assert.Contains(commands.Skip(3), c => c.StartsWith(SslCert(8443, SitePfx, SitePassword)));
             Assert.Contains("netsh http add urlacl url=HTTPS://+:8443/site user=Everyone", commands.Skip(3));
-            Assert.Equal(new[] { "# hosts", "127.0.0.1 site.example  " }, File.ReadAllLines(hostsPath));
+            Assert.Equal(new[] { "# hosts", "10.0.0.1 other.example", "127.0.0.1 site.example  " }, File.ReadAllLines(hostsPath));
         }
 
         [Fact]
         public void WebInstallDownloadsFromItsUrl()
         {
             Assert.True(helper.WebInstall(8443, "https://certificates.example/site.pfx", SitePassword));
-            string[] commands = Commands(5);
+            string[] commands = Commands();
             string import = commands[2];
             Assert.StartsWith("certutil.exe -p " + SitePassword + " -importpfx ", import);
             Assert.Equal(File.ReadAllBytes(SitePfx), File.ReadAllBytes(import.Substring(import.IndexOf(" -importpfx ") + 12)));
             Assert.Contains(commands, c => c.StartsWith(SslCert(8443, SitePfx, SitePassword)));
+            Assert.ThrowsAny<CryptographicException>(() => helper.WebInstall(8443, "https://certificates.example/site.pfx", "wrong"));
         }
 
         [Fact]
         public void WebInstallFallsBackToTheFixedAddress()
         {
             Assert.True(helper.WebInstall(8443, "https://certificates.example/missing.pfx", DefaultPassword));
-            Assert.Contains(Commands(5), c => c.StartsWith(SslCert(8443, DefaultPfx, DefaultPassword)));
+            Assert.Contains(Commands(), c => c.StartsWith(SslCert(8443, DefaultPfx, DefaultPassword)));
         }
 
         [Fact]
         public void WebInstallDefaultInstallsTheBuiltInCertificate()
         {
             Assert.True(helper.WebInstallDefault(8443));
-            string[] commands = Commands(5);
+            string[] commands = Commands();
             Assert.Contains(commands, c => c.StartsWith(SslCert(8443, DefaultPfx, DefaultPassword)));
             Assert.Contains("netsh http add urlacl url=HTTPS://+:8443/brireNexKeycardServiceLib user=Everyone", commands);
-            Assert.Equal(new[] { "# hosts", "127.0.0.1 interface.example  " }, File.ReadAllLines(hostsPath));
+            Assert.Equal(new[] { "# hosts", "10.0.0.1 other.example", "127.0.0.1 interface.example  " }, File.ReadAllLines(hostsPath));
         }
 
         [Fact]
@@ -167,10 +165,11 @@ namespace norraNor.Tests
         }
 
         [Fact]
-        public void CleanHostFileKeepsOnlyCommentsAndFailsWithoutAHostsFile()
+        public void CleanHostFileRemovesOnlyItsEntriesAndFailsWithoutAHostsFile()
         {
+            File.AppendAllLines(hostsPath, new[] { "127.0.0.1 old.example  " });
             Assert.True(helper.CleanHostFile());
-            Assert.Equal(new[] { "# hosts" }, File.ReadAllLines(hostsPath));
+            Assert.Equal(new[] { "# hosts", "10.0.0.1 other.example" }, File.ReadAllLines(hostsPath));
             File.Delete(hostsPath);
             Assert.False(helper.CleanHostFile());
         }
