@@ -89,8 +89,7 @@ namespace norraNor
         {
             try
             {
-                string url = "https://certificates.example/download/cert.pfx";
-                WebInstall(port, url, "<certificate-password>", "interface.example", endPoint_afterPort_withSlash);
+                WebInstall(port, "https://certificates.example/download/cert.pfx", "<certificate-password>", "interface.example", endPoint_afterPort_withSlash);
                 return true;
             }
             catch (Exception)
@@ -108,19 +107,17 @@ namespace norraNor
                 // A GUID in the name gives each run its own file in the temp folder. The file is
                 // not deleted here.
                 string certificate_path = "ezeeintcert_temp_" + Guid.NewGuid().ToString() + ".pfx";
-                string URL = certificate_url;
 
                 // TLS 1.2 is added to the process-wide protocol set, which .NET Framework 4.5 does
                 // not turn on by default; other connections in the process are affected too.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 WebClient client = new WebClient();
 
-                string certificate_path_temp = Path.GetTempPath();
-                certificate_path = Path.Combine(certificate_path_temp, certificate_path);
+                certificate_path = Path.Combine(Path.GetTempPath(), certificate_path);
                 try
                 {
                     // The download uses certificate_url; if it fails, the fixed address is tried.
-                    client.DownloadFile(URL, certificate_path);
+                    client.DownloadFile(certificate_url, certificate_path);
                 }
                 catch (Exception)
                 {
@@ -221,7 +218,6 @@ namespace norraNor
                 {
                     // Certificate already exists.
                 }
-                ExistingCert = store.Certificates.OfType<X509Certificate2>().FirstOrDefault(cert => cert.Thumbprint == certificate.Thumbprint);
             }
             catch (Exception)
             {
@@ -294,7 +290,7 @@ namespace norraNor
                 // still counts as success.
                 while (!process.StandardOutput.EndOfStream)
                 {
-                    string line = process.StandardOutput.ReadLine();
+                    process.StandardOutput.ReadLine();
                 }
 
                 process.WaitForExit();
