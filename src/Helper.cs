@@ -228,11 +228,11 @@ namespace norraNor
         {
             try
             {
-                string hostpath = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts"));
+                string hostFileContent = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts"));
                 // The check and the written line use the same format. With an empty Key the line
                 // ends in two spaces, so an entry written by hand with other spacing does not
                 // match and a second entry is appended.
-                if (!hostpath.Contains(string.Format("{0} {1}  {2}", IpAddress, URL, Key)))
+                if (!hostFileContent.Contains(string.Format("{0} {1}  {2}", IpAddress, URL, Key)))
                 {
                     using (StreamWriter sw = File.AppendText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts")))
                     {
