@@ -120,10 +120,10 @@ namespace norraNor.Tests
             {
                 "netsh http delete urlacl url=HTTPS://+:8443/site",
                 "netsh http delete sslcert ipport=0.0.0.0:8443",
-                "certutil.exe -p " + SitePassword + " -importpfx " + SitePfx
-            }, commands.Take(3));
-            Assert.Contains(commands.Skip(3), c => c.StartsWith(SslCert(8443, SitePfx, SitePassword)));
-            Assert.Contains("netsh http add urlacl url=HTTPS://+:8443/site user=Everyone", commands.Skip(3));
+                "certutil.exe -p " + SitePassword + " -importpfx " + SitePfx,
+                "netsh http add urlacl url=HTTPS://+:8443/site user=Everyone"
+            }, commands.Where((c, i) => i != 3));
+            Assert.StartsWith(SslCert(8443, SitePfx, SitePassword), commands[3]);
             Assert.Equal(new[] { "# hosts", "10.0.0.1 other.example", "127.0.0.1 site.example  " }, File.ReadAllLines(hostsPath));
         }
 
